@@ -163,6 +163,7 @@ namespace _7Downloader
         protected override void OnNavigatingFrom(System.Windows.Navigation.NavigatingCancelEventArgs e)
         {
             base.OnNavigatingFrom(e);
+            stopUpdateTimer();
         }
 
         // User changed main Pivot View item - Change the activated appbar accordingly

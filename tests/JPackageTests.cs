@@ -1,0 +1,34 @@
+using Xunit;
+
+namespace _7Downloader.Tests
+{
+    public class JPackageTests
+    {
+        static string Eta(string value, double percent = 0)
+        {
+            JPackage package = new JPackage { package_percent = percent };
+            package.package_ETA = value;
+            return package.package_ETA;
+        }
+
+        [Fact]
+        public void EtaPiecesCountInAnyOrderAndShowDaysOnlyWhenThereAreAny()
+        {
+            Assert.Equal("01:02:03", Eta("3s:1h:2m"));
+            Assert.Equal("01:02:03:04", Eta("4s:2h:1d:3m"));
+        }
+
+        [Fact]
+        public void UnknownEtaShowsFinishedAtFullPercentAndWaitingBelow()
+        {
+            Assert.Equal(AppResources.finished, Eta("~", 100.0));
+            Assert.Equal(AppResources.waiting, Eta("~", 99.9));
+        }
+
+        [Fact]
+        public void MalformedPieceDropsThePiecesBeforeIt()
+        {
+            Assert.Equal("00:00:03", Eta("1h:xm:3s"));
+        }
+    }
+}
