@@ -37,7 +37,7 @@ namespace _7Downloader.Tests
                 Assert.Equal("NOT_RUNNING", await Loopback.Get(JDRemote.getDownloadStatus));
                 JDRemote.setMaxSpeed(100);
                 await Loopback.Eventually(async () => await Loopback.Get(JDRemote.getSpeedLimit) == "100");
-                await Loopback.Get(s => JDRemote.addLinks(files.Link(50000000, "big.bin"), true, s));
+                await Loopback.Get(s => JDRemote.addLinks(files.Link(5000000, "big.bin"), true, s));
 
                 await Loopback.Eventually(async () => int.Parse(await Loopback.Get(JDRemote.getSpeed)) > 0);
                 Assert.Equal("RUNNING", await Loopback.Get(JDRemote.getDownloadStatus));
