@@ -21,8 +21,8 @@ namespace _7Downloader.Tests
         [Fact]
         public void UnknownEtaShowsFinishedAtFullPercentAndWaitingBelow()
         {
-            Assert.Equal(AppResources.finished, Eta("~", 100.0));
-            Assert.Equal(AppResources.waiting, Eta("~", 99.9));
+            Assert.Equal("Finished", Eta("~", 100.0));
+            Assert.Equal("Waiting", Eta("~", 99.9));
         }
 
         [Fact]
