@@ -35,11 +35,13 @@ namespace _7Downloader.Tests
             using (await Loopback.StartJDownloader(12612))
             {
                 Assert.Equal("NOT_RUNNING", await Loopback.Get(JDRemote.getDownloadStatus));
-                JDRemote.setMaxSpeed(100);
-                await Loopback.Eventually(async () => await Loopback.Get(JDRemote.getSpeedLimit) == "100");
-                await Loopback.Get(s => JDRemote.addLinks(files.Link(5000000, "big.bin"), true, s));
+                JDRemote.setMaxSpeed(10);
+                await Loopback.Eventually(async () => await Loopback.Get(JDRemote.getSpeedLimit) == "10");
+                await Loopback.Get(s => JDRemote.addLinks(files.Link(20000000, "big.bin"), true, s));
 
-                await Loopback.Eventually(async () => int.Parse(await Loopback.Get(JDRemote.getSpeed)) > 0);
+                // At 10 KB/s one percent of the file takes 20 seconds.
+                await Loopback.Eventually(async () => (await Loopback.List()).packages[0].files[0].file_percent > 0);
+                Assert.True(int.Parse(await Loopback.Get(JDRemote.getSpeed)) > 0);
                 Assert.Equal("RUNNING", await Loopback.Get(JDRemote.getDownloadStatus));
                 Assert.Equal("1", await Loopback.Get(JDRemote.getNumDownloading));
                 JData data = await Loopback.List();
