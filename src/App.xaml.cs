@@ -151,9 +151,9 @@ namespace _7Downloader
         }
 
         /// <summary>
-        /// Runs on both launch and activation, replacing links with the saved copy. Unlike saving,
-        /// this has no try or finally, so a damaged file throws during startup and leaves the
-        /// stream open.
+        /// Runs on both launch and activation, replacing links with the saved copy. As in saving,
+        /// errors are swallowed: a damaged file leaves links as they are, and the stream is
+        /// always closed.
         /// </summary>
         private void loadLinkgrabberContents()
         {
@@ -161,14 +161,24 @@ namespace _7Downloader
 
             if (appStorage.FileExists("linkgrabberContents.dat"))
             {
-                IsolatedStorageFileStream myFileStream = appStorage.OpenFile("linkgrabberContents.dat", System.IO.FileMode.Open);
-                XmlSerializer ser = new XmlSerializer(ViewModel.links.GetType());
-                // If the cast fails, links becomes null.
-                ObservableCollection<JFile> serObj = ser.Deserialize(myFileStream as Stream) as ObservableCollection<JFile>;
-                ViewModel.links = serObj;
-
-                myFileStream.Close();
-                myFileStream.Dispose();
+                IsolatedStorageFileStream myFileStream = null;
+                try
+                {
+                    myFileStream = appStorage.OpenFile("linkgrabberContents.dat", System.IO.FileMode.Open);
+                    XmlSerializer ser = new XmlSerializer(ViewModel.links.GetType());
+                    // If the cast fails, links becomes null.
+                    ObservableCollection<JFile> serObj = ser.Deserialize(myFileStream as Stream) as ObservableCollection<JFile>;
+                    ViewModel.links = serObj;
+                }
+                catch (Exception e) { }  // a damaged file is written over at the next save
+                finally
+                {
+                    if (myFileStream != null)
+                    {
+                        myFileStream.Close();
+                        myFileStream.Dispose();
+                    }
+                }
             }
         }
 

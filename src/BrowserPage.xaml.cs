@@ -168,7 +168,7 @@ namespace _7Downloader
             if (baseUrlMatch.Length > 0)
             {
                 source = source.Remove(baseUrlMatch.Index, baseUrlMatch.Length);
-                string fixBaseAbsolutePattern = @"""(/[^>])";
+                string fixBaseAbsolutePattern = @"""(/[^/>])";
                 string baseUrl = baseUrlMatch.Groups[1].Value;
                 baseUrl = baseUrl.TrimEnd(new char[]{'/', });
 
@@ -205,9 +205,9 @@ namespace _7Downloader
             }
             string title = "";
             {
-                // Takes the page title as the link name. With no match Groups[1] is empty and the
-                // fallback name is used.
-                string pattern = @"<\s*head[^>]*>[^(?:title)]+title[^>]*>([^<]+)";
+                // Takes the text of the first title element in the head as the link name. With no
+                // match Groups[1] is empty and the fallback name is used.
+                string pattern = @"<\s*head[^>]*>[\s\S]*?<\s*title[^>]*>([^<]+)";
                 Match m = Regex.Match(browserControl.SaveToString(), pattern, RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 if (m.Groups.Count > 0)
                 {
@@ -244,9 +244,14 @@ namespace _7Downloader
 
         private void ApplicationBarIconButton_Click_1(object sender, EventArgs e)
         {
-            // Needs a previous entry. The current page is removed, and the target is re-added when
-            // Navigated fires.
-            if (browserHistory.Count > 1)
+            // The generated link page is not in history, so Back from it returns to the real site,
+            // the last entry. Else it needs a previous entry: the current page is removed, and the
+            // target is re-added when Navigated fires.
+            if (this.browserControl.Source.OriginalString == currentFile && browserHistory.Count > 0)
+            {
+                this.browserControl.Navigate(browserHistory.Last());
+            }
+            else if (browserHistory.Count > 1)
             {
                 Uri goTO = browserHistory.ElementAt(browserHistory.Count - 2);
                 browserHistory.RemoveAt(browserHistory.Count - 1); // delete current URL

@@ -192,12 +192,13 @@ namespace _7Downloader
         }
 
 		/// <summary>
-		/// Unlike the parameterless constructor, this one does not hook CollectionChanged, so later
-		/// add() calls do not refresh isNonExpandable.
+		/// Like the parameterless constructor, this one hooks CollectionChanged, so later add()
+		/// calls refresh isNonExpandable.
 		/// </summary>
 		public JPackage(string neweta, int newinProgress, int newtotal, string newloaded, string newsize, string newremaining, string newname, double newpercent, string newspeed)
 		{
 			_files = new ObservableCollection<JFile>();
+			_files.CollectionChanged += _files_CollectionChanged;
 			this.package_linksinprogress =	newinProgress;
 			this.package_linkstotal =			newtotal;
 			this.package_loaded =				newloaded;

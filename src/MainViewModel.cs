@@ -126,9 +126,9 @@ namespace _7Downloader
                 if (value != _speedLimit)
                 {
                     bool needToNotify = false;
-                    // Visibility changes only when crossing zero, so it is re-announced only when
-                    // the old or new limit is 0.
-                    if (_speedLimit == 0 || value == 0)
+                    // Visibility changes only when the limit turns positive or stops being so, so it
+                    // is re-announced only then.
+                    if ((_speedLimit > 0) != (value > 0))
                         needToNotify = true;
                     // whenever the speed limit might change close state
                     _speedLimit = value;

@@ -30,5 +30,17 @@ namespace _7Downloader.Tests
         {
             Assert.Equal("00:00:03", Eta("1h:xm:3s"));
         }
+
+        [Fact]
+        public void AddingFilesAnnouncesExpandability()
+        {
+            JPackage package = new JPackage("~", 0, 0, "0 B", "1 MB", "1 MB", "p", 0, "0 B");
+            int announced = 0;
+            package.PropertyChanged += (s, e) => announced += e.PropertyName == "isNonExpandable" ? 1 : 0;
+            package.add(new JFile());
+            package.add(new JFile());
+            Assert.Equal(2, announced);
+            Assert.False(package.isNonExpandable);
+        }
     }
 }
