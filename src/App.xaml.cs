@@ -97,14 +97,14 @@ namespace _7Downloader
         // This code will not execute when the application is reactivated
         private void Application_Launching(object sender, LaunchingEventArgs e)
         {
-            loadLinkgrabberContents();
+            loadLinkGrabberContents();
         }
 
         // Code to execute when the application is activated (brought to foreground)
         // This code will not execute when the application is first launched
         private void Application_Activated(object sender, ActivatedEventArgs e)
         {
-            loadLinkgrabberContents();
+            loadLinkGrabberContents();
         }
 
         // Code to execute when the application is deactivated (sent to background)
@@ -137,7 +137,7 @@ namespace _7Downloader
                 // deserialize to that same type. A null links list throws here and is ignored, so
                 // nothing is written.
                 XmlSerializer ser = new XmlSerializer(ViewModel.links.GetType());
-                ser.Serialize(myFileStream as Stream, ViewModel.links);
+                ser.Serialize(myFileStream, ViewModel.links);
             }
             catch (Exception e) { }  //ignore; cant do anything about it _SHRUG_
             finally
@@ -155,7 +155,7 @@ namespace _7Downloader
         /// errors are swallowed: a damaged file leaves links as they are, and the stream is
         /// always closed.
         /// </summary>
-        private void loadLinkgrabberContents()
+        private void loadLinkGrabberContents()
         {
             IsolatedStorageFile appStorage = IsolatedStorageFile.GetUserStoreForApplication();
 
@@ -167,7 +167,7 @@ namespace _7Downloader
                     myFileStream = appStorage.OpenFile("linkgrabberContents.dat", System.IO.FileMode.Open);
                     XmlSerializer ser = new XmlSerializer(ViewModel.links.GetType());
                     // If the cast fails, links becomes null.
-                    ObservableCollection<JFile> serObj = ser.Deserialize(myFileStream as Stream) as ObservableCollection<JFile>;
+                    ObservableCollection<JFile> serObj = ser.Deserialize(myFileStream) as ObservableCollection<JFile>;
                     ViewModel.links = serObj;
                 }
                 catch (Exception e) { }  // a damaged file is written over at the next save
