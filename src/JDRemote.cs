@@ -141,13 +141,13 @@ namespace _7Downloader
 		{
 			if (remoteVersion >= 12612)
 			{
-				downloadString(null, (@"/set/grabber/startafteradding/" + (startOnAdd ? "true" : "false")));
-				downloadString(null, (@"/set/grabber/autoadding/" + (startOnAdd ? "true" : "false")));
+				downloadString(null, @"/set/grabber/startafteradding/" + (startOnAdd ? "true" : "false"));
+				downloadString(null, @"/set/grabber/autoadding/" + (startOnAdd ? "true" : "false"));
 				downloadString(resultAction, @"/action/add/links/" + links);
 			}
 			else
 			{
-				downloadString(resultAction, (@"/action/add/links/grabber0/start" + (startOnAdd ? "1" : "0") + @"/") + links);
+				downloadString(resultAction, @"/action/add/links/grabber0/start" + (startOnAdd ? "1" : "0") + @"/" + links);
 			}
 		}
 
@@ -204,16 +204,11 @@ namespace _7Downloader
         /// </summary>
         public static JData parseXML(string xml)
         {
-            ObservableCollection<JPackage> packages = null;
             if (App.ViewModel.packages == null)
             {
                 App.ViewModel.packages = new ObservableCollection<JPackage>();
-                packages = App.ViewModel.packages;
             }
-            else
-            {
-                packages = App.ViewModel.packages;
-            }
+            ObservableCollection<JPackage> packages = App.ViewModel.packages;
             
             XElement root = XElement.Parse(xml);
             int numPackages = 0;

@@ -237,7 +237,7 @@ namespace _7Downloader
         {
             try
             {
-                App.ViewModel.currentDownloads = (Int32.Parse(s));
+                App.ViewModel.currentDownloads = Int32.Parse(s);
             }
             catch (FormatException) { }
         }
