@@ -151,9 +151,8 @@ namespace _7Downloader
             this.busyBar.IsIndeterminate = false;
         }
 
-        private void saveModifiedPage(string pageSource)
+        private void saveModifiedPage(string source)
         {
-            string source = pageSource;
             // Intercept link clicks with the javascript function sendTextTo7Downloader
             string headPattern = @"(<\s*head[^>]*>)";
             // Puts a helper right after the opening head tag. It forwards text to ScriptNotify via
@@ -253,9 +252,9 @@ namespace _7Downloader
             }
             else if (browserHistory.Count > 1)
             {
-                Uri goTO = browserHistory.ElementAt(browserHistory.Count - 2);
+                Uri goTo = browserHistory.ElementAt(browserHistory.Count - 2);
                 browserHistory.RemoveAt(browserHistory.Count - 1); // delete current URL
-                this.browserControl.Navigate(goTO);
+                this.browserControl.Navigate(goTo);
             }
         }
 
